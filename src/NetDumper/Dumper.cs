@@ -24,9 +24,7 @@ internal class Program
         if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 		{
             Console.WriteLine(args.Length);
-            // Three arguments are required. The path and user id are read later, so a call with
-            // exactly three arguments throws at args[3] and ends in the outer catch.
-            if (args.Length < 3)
+            if (args.Length < 4)
             {
                 Console.WriteLine("usage: [PID] [EXCEPTION_PTR] [THREADID] [PATH] [PRODUCT_USER_ID]?");
                 Console.ReadKey();
@@ -726,6 +724,81 @@ namespace NetDumper
 		{
 			public string section { get; } = section;
 			public string key { get; } = key;
+		}
+	}
+
+	/// <summary>
+	/// Windows-only calls of the crash helper: the minidump through dbghelp and the Yes/No box
+	/// through user32.
+	/// </summary>
+	internal static class Dumper
+	{
+		[Flags]
+		private enum MiniDumpType : uint
+		{
+			WithDataSegs = 0x1,
+			WithFullMemory = 0x2,
+			WithHandleData = 0x4,
+			FilterMemory = 0x8,
+			ScanMemory = 0x10,
+			WithUnloadedModules = 0x20,
+			WithIndirectlyReferencedMemory = 0x40,
+			FilterModulePaths = 0x80,
+			WithProcessThreadData = 0x100,
+			WithPrivateReadWriteMemory = 0x200,
+			WithoutOptionalData = 0x400,
+			WithFullMemoryInfo = 0x800,
+			WithThreadInfo = 0x1000,
+			IgnoreInaccessibleMemory = 0x20000,
+			WithTokenInformation = 0x40000,
+			FilterTriage = 0x100000,
+		}
+
+		[DllImport("dbghelp.dll", SetLastError = true)]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		private static extern bool MiniDumpWriteDump(IntPtr hProcess, uint processId, SafeHandle hFile,
+			MiniDumpType dumpType, IntPtr exceptionParam, IntPtr userStreamParam, IntPtr callbackParam);
+
+		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		private static extern int MessageBox(IntPtr hWnd, string text, string caption, uint type);
+
+		/// <summary>
+		/// Writes a minidump of process pid to a file created at path. exceptionInfo points to a
+		/// Program.MiniDumpExceptionInformation or is IntPtr.Zero. Throws when the dump fails.
+		/// </summary>
+		internal static void CollectDump(int pid, IntPtr exceptionInfo, string path, Program.DumpTypeOption type)
+		{
+			const MiniDumpType mini = MiniDumpType.WithDataSegs | MiniDumpType.WithHandleData |
+				MiniDumpType.WithUnloadedModules | MiniDumpType.WithFullMemoryInfo | MiniDumpType.WithThreadInfo |
+				MiniDumpType.WithTokenInformation;
+			MiniDumpType dumpType = type switch
+			{
+				Program.DumpTypeOption.Mini => mini,
+				Program.DumpTypeOption.Full => mini | MiniDumpType.WithFullMemory,
+				Program.DumpTypeOption.Heap => mini | MiniDumpType.WithPrivateReadWriteMemory,
+				Program.DumpTypeOption.Triage => MiniDumpType.FilterTriage | MiniDumpType.IgnoreInaccessibleMemory |
+					MiniDumpType.WithoutOptionalData | MiniDumpType.WithProcessThreadData |
+					MiniDumpType.FilterModulePaths | MiniDumpType.WithUnloadedModules | MiniDumpType.FilterMemory |
+					MiniDumpType.WithHandleData,
+				Program.DumpTypeOption.CustomMini => mini | MiniDumpType.WithIndirectlyReferencedMemory |
+					MiniDumpType.ScanMemory | MiniDumpType.WithProcessThreadData,
+				_ => throw new ArgumentOutOfRangeException(nameof(type)),
+			};
+			using Process process = Process.GetProcessById(pid);
+			using FileStream file = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+			if (!MiniDumpWriteDump(process.Handle, (uint)pid, file.SafeFileHandle, dumpType, exceptionInfo,
+				    IntPtr.Zero, IntPtr.Zero))
+			{
+				throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+			}
+		}
+
+		/// <summary>
+		/// Shows a Yes/No box (MB_YESNO) and returns true when the answer is Yes (IDYES).
+		/// </summary>
+		internal static bool MsgBox(string text, string caption)
+		{
+			return MessageBox(IntPtr.Zero, text, caption, 0x4) == 6;
 		}
 	}
 }
