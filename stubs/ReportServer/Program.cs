@@ -27,7 +27,8 @@ app.MapPost("/Report/Attach", async (HttpRequest request) =>
 {
 	var form = await request.ReadFormAsync();
 	var file = form.Files["File"];
-	if (!Guid.TryParse(form["GUID"], out Guid id) || !Directory.Exists(Path.Combine(dataDir, id.ToString())))
+	var reportDir = Guid.TryParse(form["GUID"], out Guid id) ? Path.Combine(dataDir, id.ToString()) : null;
+	if (reportDir == null || !Directory.Exists(reportDir))
 	{
 		return Results.NotFound();
 	}
@@ -35,7 +36,7 @@ app.MapPost("/Report/Attach", async (HttpRequest request) =>
 	{
 		return Results.BadRequest();
 	}
-	using var stream = File.Create(Path.Combine(dataDir, id.ToString(), Path.GetFileName(file.FileName)));
+	using var stream = File.Create(Path.Combine(reportDir, Path.GetFileName(file.FileName)));
 	await file.CopyToAsync(stream);
 	return Results.Ok();
 });
