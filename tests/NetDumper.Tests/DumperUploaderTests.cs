@@ -14,11 +14,11 @@ public sealed class ReportServerFixture : IDisposable
 
 	public ReportServerFixture()
 	{
-		var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-		foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "ReportServer.dll"), "--urls", "http://127.0.0.1:0", "--data", DataDir })
+		var startInfo = new ProcessStartInfo("dotnet",
+			[Path.Combine(AppContext.BaseDirectory, "ReportServer.dll"), "--urls", "http://127.0.0.1:0", "--data", DataDir])
 		{
-			startInfo.ArgumentList.Add(arg);
-		}
+			RedirectStandardOutput = true,
+		};
 		var listening = new TaskCompletionSource<string>();
 		server = new Process { StartInfo = startInfo };
 		server.OutputDataReceived += (_, e) =>

@@ -10,17 +10,12 @@ public class ProgramTests
 	// says nothing here.
 	private static string RunProgram(params string[] args)
 	{
-		var startInfo = new ProcessStartInfo("dotnet")
+		var startInfo = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "NetDumper.dll"), .. args])
 		{
 			RedirectStandardInput = true,
 			RedirectStandardOutput = true,
 			RedirectStandardError = true,
 		};
-		startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "NetDumper.dll"));
-		foreach (var arg in args)
-		{
-			startInfo.ArgumentList.Add(arg);
-		}
 		using var process = Process.Start(startInfo)!;
 		var error = process.StandardError.ReadToEndAsync();
 		var output = process.StandardOutput.ReadToEnd();
