@@ -9,8 +9,8 @@ public class DumperUploader
     {
         try
         {
-          // Only an empty string is replaced; a null error is passed on as is.
-          if (error == string.Empty) error = "no info given";
+          // An empty or null error is replaced, as StringContent does not take null.
+          if (string.IsNullOrEmpty(error)) error = "no info given";
             Console.WriteLine("Trying to upload initial info");
             var requestContent = new MultipartFormDataContent();
             requestContent.Add(new StringContent(version), "Version");

@@ -166,8 +166,7 @@ internal class Program
 							var pGroup = match.Groups[5];
 							if (pGroup is { Success: true } &&
 							    long.TryParse(pGroup.ValueSpan,
-								    System.Globalization.NumberStyles.AllowHexSpecifier |
-								    System.Globalization.NumberStyles.AllowLeadingSign,
+								    System.Globalization.NumberStyles.AllowHexSpecifier,
 								    System.Globalization.CultureInfo.InvariantCulture, out var p))
 							{
 								var funcName = "";
@@ -238,8 +237,9 @@ internal class Program
 					});
 					log += "\r\nHash:" + hash;
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					Console.WriteLine($"Error hashing log {ex}");
 				}
 				IntPtr exceptionInfo = IntPtr.Zero;
 				if (exceptionPtr != IntPtr.Zero)
@@ -468,7 +468,6 @@ internal class Program
 
 			Console.ReadKey();
         }
-        Console.ReadKey();
 	}
 
 	/// <summary>

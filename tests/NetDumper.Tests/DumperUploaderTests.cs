@@ -66,6 +66,9 @@ public class DumperUploaderTests : IClassFixture<ReportServerFixture>
 
 		id = await new DumperUploader().UploadInitial("user-1", "v-12-abc", string.Empty, 4711);
 		Assert.Equal("no info given", Stored(id, "Error"));
+
+		id = await new DumperUploader().UploadInitial("user-1", "v-12-abc", null, 4711);
+		Assert.Equal("no info given", Stored(id, "Error"));
 	}
 
 	[Fact]
