@@ -100,8 +100,8 @@ internal class Program
 						log = File.ReadAllText(logCopyPath);
 						// A version found in the log, such as "v-12-abc", replaces the one taken
 						// from the path.
-						var vRegex = new Regex(@"v-\d+-\w+");
-						var match = vRegex.Match(log);
+						var versionRegex = new Regex(@"v-\d+-\w+");
+						var match = versionRegex.Match(log);
 						if (match != null && match.Success)
 						{
 							version = match.Value;
@@ -114,12 +114,12 @@ internal class Program
 				}
 				else
 				{
-					var destFile = path + ".txt";
-					if (File.Exists(destFile))
+					var crashLogFile = path + ".txt";
+					if (File.Exists(crashLogFile))
 					{
 						try
 						{
-							log = File.ReadAllText(destFile);
+							log = File.ReadAllText(crashLogFile);
 						}
 						catch (Exception ex)
 						{
@@ -133,8 +133,8 @@ internal class Program
 				{
 					if (string.IsNullOrEmpty(userId))
 					{
-						var lRegex = new Regex(@"EOS User Product ID\:(.+)");
-						var match = lRegex.Match(log);
+						var userIdRegex = new Regex(@"EOS User Product ID\:(.+)");
+						var match = userIdRegex.Match(log);
 						if (match.Success && match.Groups.Count >= 2)
 						{
 							userId = match.Groups[1].Value;
@@ -163,11 +163,11 @@ internal class Program
 						var val = match.Value;
 						if (match is { Success: true, Groups.Count: 6 })
 						{
-							var pGroup = match.Groups[5];
-							if (pGroup is { Success: true } &&
-							    long.TryParse(pGroup.ValueSpan,
+							var offsetGroup = match.Groups[5];
+							if (offsetGroup is { Success: true } &&
+							    long.TryParse(offsetGroup.ValueSpan,
 								    System.Globalization.NumberStyles.AllowHexSpecifier,
-								    System.Globalization.CultureInfo.InvariantCulture, out var p))
+								    System.Globalization.CultureInfo.InvariantCulture, out var offset))
 							{
 								var funcName = "";
 								string modName;
@@ -185,10 +185,10 @@ internal class Program
 											// module. Example: export at base+0x1000 plus offset
 											// 0x20 becomes 0x1020, so the same crash site hashes
 											// the same whatever symbol name was printed.
-											p += unrailedGodotSym - unrailedGodot;
+											offset += unrailedGodotSym - unrailedGodot;
 											val = val.Replace("!" + sym, "");
-											val = val.Replace(pGroup.Value,
-												p.ToString("x",
+											val = val.Replace(offsetGroup.Value,
+												offset.ToString("x",
 													System.Globalization.CultureInfo.InvariantCulture));
 										}
 									}
@@ -196,10 +196,10 @@ internal class Program
 									{
 										if (NativeLibrary.TryGetExport(unrailed2, sym, out IntPtr unrailed2Sym))
 										{
-											p += unrailed2Sym - unrailed2;
+											offset += unrailed2Sym - unrailed2;
 											val = val.Replace("!" + sym, "");
-											val = val.Replace(pGroup.Value,
-												p.ToString("x",
+											val = val.Replace(offsetGroup.Value,
+												offset.ToString("x",
 													System.Globalization.CultureInfo.InvariantCulture));
 										}
 									}
@@ -209,7 +209,7 @@ internal class Program
 										// of the offset, and the offset is zeroed so that a
 										// different load layout cannot split a group.
 										funcName = sym;
-										p = 0;
+										offset = 0;
 									}
 								}
 								else
@@ -218,7 +218,7 @@ internal class Program
 								}
                                 // This line records exactly the parts that go into the hash, so
                                 // the uploaded report shows how the hash was formed.
-                                hashTrace.AppendLine($"{modName}!{funcName}+{p}");
+                                hashTrace.AppendLine($"{modName}!{funcName}+{offset}");
                                 if (!string.IsNullOrEmpty(funcName))
 								{
 									hash = DeterministicCore.HashHelper.Combine(hash, (int)AddrToHash(funcName));
@@ -229,7 +229,7 @@ internal class Program
 								}
 								// Combine is order sensitive, so the sequence of frames matters as
 								// well as the frames themselves.
-								hash = DeterministicCore.HashHelper.Combine(hash, (int)p);
+								hash = DeterministicCore.HashHelper.Combine(hash, (int)offset);
 							}
 						}
 
@@ -330,9 +330,9 @@ internal class Program
 					{
 						if (Dumper.MsgBox("Unrailed 2 Crashed!\r\nRetry with lower graphics?", "?"))
 						{
-							string configPathB = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+							string configPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
 								"godot", "app_userdata", "Unrailed2", "godot_settings.godot");
-							ConfigReader.PatchDriver(configPathB, "opengl3_angle");
+							ConfigReader.PatchDriver(configPath, "opengl3_angle");
 							var proc = new Process();
 							proc.StartInfo = new ProcessStartInfo("steam://run/STEAM_APP_ID")
 							{
