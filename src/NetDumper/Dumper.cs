@@ -520,13 +520,13 @@ internal class Program
 		try
 		{
 			var lines = text.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-			int removeLast = 10;
-			int removeFirst = 40;
+			int keepFirst = 10;
+			int keepLast = 40;
 			// The fallback keeps the first 10 lines and, only when there are more than 50 lines,
 			// the last 40.
-			var hLines = lines.Length > removeLast ? lines[..removeLast] : lines;
-			var endLines = (lines.Length > (removeFirst + removeLast) ? lines[^removeFirst..] : [""]);
-			return string.Join("\r\n", hLines) + "\r\n" + "..." + "\r\n" + string.Join("\r\n", endLines);
+			var headLines = lines.Length > keepFirst ? lines[..keepFirst] : lines;
+			var endLines = (lines.Length > (keepLast + keepFirst) ? lines[^keepLast..] : [""]);
+			return string.Join("\r\n", headLines) + "\r\n...\r\n" + string.Join("\r\n", endLines);
 		}
 		catch (Exception ex)
 		{
@@ -557,9 +557,9 @@ internal class Program
 		}
 		if (equalLineIdx.Count >= 2)
 		{
-			int from = equalLineIdx[^1];
-			int to = equalLineIdx[^2];
-            string[] skip = [
+			int end = equalLineIdx[^1];
+			int start = equalLineIdx[^2];
+            string[] crashMarkers = [
                 "-- END OF C++ BACKTRACE --",
                 "Dumping the backtrace",
                 "Program crashed"
@@ -569,10 +569,10 @@ internal class Program
 			{
 				for (int j = equalLineIdx[i-1] + 1; j < equalLineIdx[i]; j++)
 				{
-					if (skip.Any(m => lines[j].Contains(m)))
+					if (crashMarkers.Any(m => lines[j].Contains(m)))
 					{
-						to = equalLineIdx[i-1];
-						from = equalLineIdx[i];
+						start = equalLineIdx[i-1];
+						end = equalLineIdx[i];
 						done = true;
 						break;
 					}
@@ -580,7 +580,7 @@ internal class Program
 			}
 
             List<string> lineList = [];
-            for (int i = to + 1; i < from; i++)
+            for (int i = start + 1; i < end; i++)
             {
                 lineList.Add(lines[i]);
             }
