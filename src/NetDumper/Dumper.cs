@@ -629,7 +629,7 @@ namespace NetDumper
 		// Parses the configuration into a list of section/key/value lines
 		internal static List<ConfigLine> CreateOverride(string rawConfig)
 		{
-			var overrideDict = new List<ConfigLine>();
+			var overrides = new List<ConfigLine>();
 
 			// Current section being processed
 			string currentSection = null;
@@ -649,9 +649,8 @@ namespace NetDumper
 				{
 					var key = trimmedLine[..separatorIndex].Trim(); // Key
 					var value = trimmedLine[(separatorIndex + 1)..]; // Value
-					var trimmedValue = value;
 
-					overrideDict.Add(new ConfigLine(currentSection, key, trimmedValue));
+					overrides.Add(new ConfigLine(currentSection, key, value));
 				}
 				// Check for section headers (e.g., [Section])
 				else if (trimmedLine.StartsWith('[') && trimmedLine.EndsWith(']'))
@@ -660,7 +659,7 @@ namespace NetDumper
 				}
 			}
 
-			return overrideDict;
+			return overrides;
 		}
 		
 		public static void WriteFile(List<ConfigLine> lines, string path)
