@@ -21,7 +21,7 @@ internal class Program
 	private static unsafe void Main(string[] args)
 	{
 
-        if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 		{
             Console.WriteLine(args.Length);
             if (args.Length < 4)
@@ -40,7 +40,7 @@ internal class Program
                     Console.ReadKey();
 				  	return;
 				}
-				if (!IntPtr.TryParse(args[argIdx++], out System.IntPtr exceptionPtr))
+				if (!IntPtr.TryParse(args[argIdx++], out IntPtr exceptionPtr))
 				{
 					Console.WriteLine("Invalid exception ptr format");
                     Console.ReadKey();
@@ -151,8 +151,8 @@ internal class Program
 					var dir = AppContext.BaseDirectory;
 					// Both loads are allowed to fail. A zero handle then skips symbol resolution
 					// for that module.
-					NativeLibrary.TryLoad(dir + "\\" + ".." + "\\" + "Unrailed2.exe", out IntPtr unrailed2);
-					NativeLibrary.TryLoad(dir + "\\" + "UnrailedGodot.dll", out IntPtr unrailedGodot);
+					NativeLibrary.TryLoad(dir + "\\..\\Unrailed2.exe", out IntPtr unrailed2);
+					NativeLibrary.TryLoad(dir + "\\UnrailedGodot.dll", out IntPtr unrailedGodot);
 
 					// This seed is also the final hash when no trace line matched. It is 0 only if
 					// something before this line threw.
@@ -394,8 +394,8 @@ internal class Program
             catch (Exception ex)
             {
                 Console.WriteLine("Error");
-                Console.WriteLine(ex.Message.ToString());
-                Console.WriteLine(ex.StackTrace?.ToString());
+                Console.WriteLine(ex.Message);
+                Console.WriteLine(ex.StackTrace);
             }
 
             Console.ReadKey();
@@ -462,8 +462,8 @@ internal class Program
 			catch (Exception ex)
 			{
 				Console.WriteLine("Error");
-				Console.WriteLine(ex.Message.ToString());
-				Console.WriteLine(ex.StackTrace?.ToString());
+				Console.WriteLine(ex.Message);
+				Console.WriteLine(ex.StackTrace);
 			}
 
 			Console.ReadKey();
