@@ -221,11 +221,11 @@ internal class Program
                                 hashTrace.AppendLine($"{modName}!{funcName}+{offset}");
                                 if (!string.IsNullOrEmpty(funcName))
 								{
-									hash = DeterministicCore.HashHelper.Combine(hash, (int)AddrToHash(funcName));
+									hash = DeterministicCore.HashHelper.Combine(hash, (int)NameToHash(funcName));
 								}
 								if (!string.IsNullOrEmpty(modName))
 								{
-									hash = DeterministicCore.HashHelper.Combine(hash, (int)AddrToHash(modName));
+									hash = DeterministicCore.HashHelper.Combine(hash, (int)NameToHash(modName));
 								}
 								// Combine is order sensitive, so the sequence of frames matters as
 								// well as the frames themselves.
@@ -474,12 +474,12 @@ internal class Program
 	/// FNV-1a-style 32-bit string hash. The multiply comes before the XOR on each character, so it
 	/// is not standard FNV-1a. Equal strings always give equal values.
 	/// </summary>
-	internal static uint AddrToHash(string addr)
+	internal static uint NameToHash(string name)
 	{
 		uint hash = 2166136261;
-		for (int i = 0; i < addr.Length; i++)
+		for (int i = 0; i < name.Length; i++)
 		{
-			uint c = addr[i];
+			uint c = name[i];
 			hash *= 16777619;
 			hash ^= c;
 		}

@@ -35,7 +35,7 @@ public class CrashLogTests
 		int hash = 17;
 		foreach (var (module, offset) in frames)
 		{
-			hash = HashHelper.Combine(hash, (int)Program.AddrToHash(module));
+			hash = HashHelper.Combine(hash, (int)Program.NameToHash(module));
 			hash = HashHelper.Combine(hash, (int)offset);
 		}
 		return hash;
